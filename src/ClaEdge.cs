@@ -1026,18 +1026,15 @@ namespace claedge
             }
         }
 
-        /// <summary>
-        /// Exposed as "autosave" but maps to the password autofill setting.
-        /// </summary>
         public bool IsPasswordAutosaveEnabled
         {
             get
             {
-                return webView.CoreWebView2.Settings.IsPasswordAutofillEnabled;
+                return webView.CoreWebView2.Settings.IsPasswordAutosaveEnabled;
             }
             set
             {
-                webView.CoreWebView2.Settings.IsPasswordAutofillEnabled = value;
+                webView.CoreWebView2.Settings.IsPasswordAutosaveEnabled = value;
             }
         }
 

@@ -6,9 +6,9 @@ using PInvoke;
 
 namespace claedge.AsyncHelpers
 {
-	public class SyncHelper
+	public static class SyncHelper
 	{
-		public static string CustomWait(Task<string> task)
+		public static string CustomWait(this Task<string> task)
 		{
 			PInvoker.DebugInfo(string.Format("CustomWait Start"));
 			string result = string.Empty;

@@ -446,14 +446,7 @@ namespace claedge.Export
 			var edge = GetEdge(claInst);
 			if (edge != null)
 			{
-				Task<string> t = edge.ExecuteScriptTask(javaScript);
-				t.Wait();
-				var result = t.Result;
-				if (unescapeResult && !string.IsNullOrEmpty(result))
-				{
-					result = Utils.UnescapeJson(result);
-				}
-				return result;
+				return edge.ExecuteScript(javaScript, unescapeResult);
 			}
 			else
 			{

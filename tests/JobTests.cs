@@ -1,0 +1,282 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using claedge;
+using claedge.Export;
+using claedge.Utilities;
+using Xunit;
+using static Host;
+
+/// <summary>One test a job of the library, through ClaEdgeExp as a host calls it.</summary>
+public class JobTests
+{
+	private static string TempFolder()
+	{
+		string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+		Directory.CreateDirectory(folder);
+		return folder;
+	}
+
+	private static string Page(string html)
+	{
+		string file = Path.Combine(TempFolder(), "page.html");
+		File.WriteAllText(file, html);
+		return new Uri(file).AbsoluteUri;
+	}
+
+	[Fact]
+	public void J01_RuntimeCheck()
+	{
+		Assert.True(ClaEdgeExp.IsWebView2RuntimeInstalled(null, out int errReason));
+		Assert.Equal(0, errReason);
+		string old = TempFolder();
+		File.Copy(typeof(JobTests).Assembly.Location, Path.Combine(old, "msedgewebview2.exe"));
+		Assert.False(ClaEdgeExp.IsWebView2RuntimeInstalled(old, out errReason));
+		Assert.Equal(1, errReason);
+		Assert.False(ClaEdgeExp.IsWebView2RuntimeInstalled(TempFolder(), out errReason));
+		Assert.Equal(2, errReason);
+	}
+
+	[Fact]
+	public void J02_DownloadAndInstallRuntime()
+	{
+		string installer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "webview2runtime.exe");
+		string downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "webview2runtime.exe");
+		Directory.CreateDirectory(Path.GetDirectoryName(downloaded));
+		File.WriteAllText(downloaded, "an old installer");
+		using (var server = new Server(context => File.ReadAllBytes(installer)))
+		{
+			Assert.True(ClaEdgeExp.DownloadAndInstallRuntime(server.Url));
+		}
+		Assert.Equal(File.ReadAllBytes(installer), File.ReadAllBytes(downloaded));
+		Assert.False(ClaEdgeExp.DownloadAndInstallRuntime("http://127.0.0.1:1/webview2runtime.exe"));
+	}
+
+	[Fact]
+	public void J03_CreateInRegion()
+	{
+		Browser(() =>
+		{
+			Assert.Same(RegionPanel, Edge.Parent);
+			Assert.Equal(DockStyle.Fill, Edge.Dock);
+			Assert.Equal(RegionPanel.ClientSize, Edge.Size);
+		});
+		Run(() =>
+		{
+			string userData = Path.Combine(TempFolder(), "user");
+			Open(2, "--disable-gpu", userData);
+			Assert.True(Directory.Exists(userData));
+			ClaEdgeExp.KillEdge(2);
+			Window.Dispose();
+		});
+	}
+
+	[Fact]
+	public void J04_KillEdge()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetZoomFactor(1, 2.0);
+			ClaEdgeExp.KillEdge(1);
+			Assert.Equal(string.Empty, ClaEdgeExp.GetSource(1));
+			Assert.Equal(1.0, ClaEdgeExp.GetZoomFactor(1));
+			Assert.Null(ClaEdgeExp.ExecuteScript(1, "1", false));
+			ClaEdgeExp.Navigate(1, "about:blank");
+		});
+	}
+
+	[Fact]
+	public void J05_Navigate()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetNavigationStartingCallback(1, Fn(new ClaEdge.ClaNavigationStarting(NavigationStarting)));
+			ClaEdgeExp.SetNavigationCompletedCallback(1, Fn(new ClaEdge.ClaNavigationCompleted(NavigationCompleted)));
+			ClaEdgeExp.SetSource(1, "");
+			ClaEdgeExp.SetSource(1, "127.0.0.1:1/page");
+			Assert.Equal("completed False 12", Wait("completed"));
+			Assert.Equal("starting https://127.0.0.1:1/page False False", Log[0]);
+			Assert.Equal("https://127.0.0.1:1/page", ClaEdgeExp.GetSource(1));
+			string page = Page("<title>A file</title>");
+			ClaEdgeExp.Navigate(1, page);
+			Until(() => ClaEdgeExp.GetSource(1) == page);
+			Assert.Equal("A file", ClaEdgeExp.DocumentTitle(1));
+			ClaEdgeExp.NavigateToString(1, "<html><title>A string</title></html>");
+			Until(() => ClaEdgeExp.DocumentTitle(1) == "A string");
+			Assert.Equal("about:blank", ClaEdgeExp.GetSource(1));
+		});
+	}
+
+	[Fact]
+	public void J06_History()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetNavigationCompletedCallback(1, Fn(new ClaEdge.ClaNavigationCompleted(NavigationCompleted)));
+			ClaEdgeExp.NavigateToString(1, "<title>A</title>");
+			Wait("completed");
+			Assert.False(ClaEdgeExp.CanGoBack(1));
+			ClaEdgeExp.Navigate(1, Page("<title>B</title>"));
+			Until(() => Log.Count == 2);
+			ClaEdgeExp.GoBack(1);
+			Until(() => Log.Count == 3);
+			Assert.Equal("A", ClaEdgeExp.DocumentTitle(1));
+			Assert.True(ClaEdgeExp.CanGoForward(1));
+			ClaEdgeExp.GoForward(1);
+			Until(() => Log.Count == 4);
+			Assert.Equal("B", ClaEdgeExp.DocumentTitle(1));
+			Assert.True(ClaEdgeExp.CanGoBack(1));
+			Assert.False(ClaEdgeExp.CanGoForward(1));
+			ClaEdgeExp.Reload(1);
+			Until(() => Log.Count == 5);
+			Assert.Equal("B", ClaEdgeExp.DocumentTitle(1));
+			ClaEdgeExp.Navigate(1, Page("<title>C</title>"));
+			ClaEdgeExp.Stop(1);
+			Until(() => Log.Count == 6);
+			Assert.Equal("completed False 14", Log[5]);
+			Assert.Equal("B", ClaEdgeExp.DocumentTitle(1));
+		});
+	}
+
+	[Fact]
+	public void J07_NavigationEvents()
+	{
+		using (Server server = Server.Html("<html><head><title>Served</title></head></html>"))
+		{
+			Browser(() =>
+			{
+				ClaEdgeExp.SetNavigationStartingCallback(1, Fn(new ClaEdge.ClaNavigationStarting(NavigationStarting)));
+				ClaEdgeExp.SetNavigationCompletedCallback(1, Fn(new ClaEdge.ClaNavigationCompleted(NavigationCompleted)));
+				ClaEdgeExp.SetSourceChangedCallback(1, Fn(new ClaEdge.ClaSourceChanged(SourceChanged)));
+				ClaEdgeExp.SetContentLoadingCallback(1, Fn(new ClaEdge.ClaContentLoading(ContentLoading)));
+				ClaEdgeExp.SetHistoryChangedCallback(1, Fn(new ClaEdge.ClaHistoryChanged(HistoryChanged)));
+				ClaEdgeExp.SetDocumentTitleChangedCallback(1, Fn(new ClaEdge.ClaDocumentTitleChanged(DocumentTitleChanged)));
+				ClaEdgeExp.SetDOMContentLoadedCallback(1, Fn(new ClaEdge.ClaDOMContentLoaded(DOMContentLoaded)));
+				UserAgent = "Host agent";
+				ClaEdgeExp.Navigate(1, server.Url);
+				Wait("completed");
+				Assert.Equal(new[] { $"starting {server.Url} False False", "source True", "content False", "history", "title Served", "dom", "completed True 0" }, Log);
+				Assert.Equal("Host agent", server.Seen.Last().Request.UserAgent);
+				Log.Clear();
+				Cancel = true;
+				ClaEdgeExp.Navigate(1, "about:blank");
+				Wait("completed");
+				Assert.Equal(new[] { "starting about:blank False False", "completed False 14" }, Log);
+				Assert.Equal(server.Url, ClaEdgeExp.GetSource(1));
+			});
+		}
+	}
+
+	[Fact]
+	public void J09_VisibilityFocusBackground()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetFocus(1);
+			Pump(50);
+			Assert.True(WebView.Focused);
+			ClaEdgeExp.SetVisible(1, false);
+			Assert.False(Edge.Visible);
+			ClaEdgeExp.SetVisible(1, true);
+			Assert.True(WebView.Visible);
+			ClaEdgeExp.SetDefaultBackgroundColor(1, unchecked((int)0xFF8040C0));
+			Assert.Equal(Color.FromArgb(255, 0xC0, 0x40, 0x80), WebView.BackColor);
+		});
+	}
+
+	[Fact]
+	public void J10_Zoom()
+	{
+		Run(() =>
+		{
+			Log.Clear();
+			Window = new Form();
+			RegionPanel = new Panel();
+			Window.Controls.Add(RegionPanel);
+			ClaEdgeExp.InitEdgeWithOptions(1, (int)Window.Handle, (int)RegionPanel.Handle, Fn(new ClaEdge.ClaCoreWebView2InitializationCompleted(Initialized)), null, null, null, null);
+			ClaEdgeExp.SetZoomFactor(1, 2.0);
+			Assert.Equal(1.0, ClaEdgeExp.GetZoomFactor(1));
+			Until(() => Log.Contains("init 1"));
+			ClaEdgeExp.SetZoomFactor(1, 1.5);
+			Assert.Equal(1.5, ClaEdgeExp.GetZoomFactor(1));
+			ClaEdgeExp.KillEdge(1);
+			Window.Dispose();
+		});
+	}
+
+	[Fact]
+	public void J15_Settings()
+	{
+		string[] settings = { "IsScriptEnabled", "IsWebMessageEnabled", "AreDefaultScriptDialogsEnabled", "IsStatusBarEnabled", "AreDevToolsEnabled", "AreDefaultContextMenusEnabled", "AreHostObjectsAllowed", "IsZoomControlEnabled", "IsBuiltInErrorPageEnabled", "IsPinchZoomEnabled", "IsPasswordAutosaveEnabled", "IsGeneralAutofillEnabled", "AreBrowserAcceleratorKeysEnabled" };
+		Browser(() =>
+		{
+			foreach (string setting in settings)
+			{
+				var get = typeof(ClaEdgeExp).GetMethod("Get" + setting) ?? typeof(ClaEdgeExp).GetMethod("Get" + setting + "d");
+				var set = typeof(ClaEdgeExp).GetMethod("Set" + setting);
+				foreach (bool value in new[] { false, true })
+				{
+					set.Invoke(null, new object[] { 1, value });
+					Assert.Equal(value, get.Invoke(null, new object[] { 1 }));
+				}
+				Assert.Equal(false, get.Invoke(null, new object[] { 99 }));
+			}
+		});
+	}
+
+	[Fact]
+	public void J19_Suspend()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.Suspend(1);
+			Pump(50);
+			Assert.False(ClaEdgeExp.IsSuspended(1));
+			ClaEdgeExp.SetVisible(1, false);
+			ClaEdgeExp.Suspend(1);
+			Until(() => ClaEdgeExp.IsSuspended(1));
+			ClaEdgeExp.Resume(1);
+			Assert.False(ClaEdgeExp.IsSuspended(1));
+		});
+	}
+
+	[Fact]
+	public void J24_Keys()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetKeyDownCallback(1, Fn(new ClaEdge.ClaKeyDown(KeyDown)));
+			ClaEdgeExp.SetKeyUpCallback(1, Fn(new ClaEdge.ClaKeyUp(KeyUp)));
+			WebView.KeyPress += (sender, e) => Log.Add("press " + e.KeyChar);
+			ClaEdgeExp.SetFocus(1);
+			Pump(50);
+			Press("shift+a");
+			Until(() => Log.Contains("up A"));
+			Assert.Contains("down A, Shift True", Log);
+			Assert.Contains("press A", Log);
+			Log.Clear();
+			Suppress = true;
+			Press("b");
+			Until(() => Log.Contains("up B"));
+			Assert.DoesNotContain("press b", Log);
+		});
+	}
+
+	private static void Press(string keys)
+	{
+		Process.Start(new ProcessStartInfo("xdotool", $"key --window {(long)Window.Handle} {keys}") { UseShellExecute = false }).WaitForExit();
+	}
+
+	[Fact]
+	public void J25_ColourHelpers()
+	{
+		Assert.Equal(0x0080FF, Utils.ToBGR("#FF8000"));
+		Assert.Equal(-1, Utils.ToBGR(Color.Empty));
+		Assert.Equal(Color.FromArgb(255, 0xFF, 0x80, 0x00).ToArgb(), Utils.FromBGR(0x0080FF).ToArgb());
+		Assert.Equal(Color.Empty, Utils.FromBGR(-1));
+		Assert.Equal(Color.FromArgb(0, 0xFF, 0x80, 0x00), Utils.FromABGR(0x0080FF));
+	}
+}

@@ -1,0 +1,39 @@
+using System;
+using System.Threading.Tasks;
+using claedge.AsyncHelpers;
+using claedge.Utilities;
+using Xunit;
+using static Host;
+
+/// <summary>The rules that the jobs rest on.</summary>
+public class RuleTests
+{
+	[Theory]
+	[InlineData("", "")]
+	[InlineData("host/page", "https://host/page")]
+	[InlineData(@"C:\pages\a.html", @"file://C:\pages\a.html")]
+	[InlineData("about:blank", "about:blank")]
+	[InlineData("http://host/page", "http://host/page")]
+	public void SourceIsNormalized(string uri, string expected)
+	{
+		Assert.Equal(expected, Utils.NormalizeUri(uri));
+	}
+
+	[Fact]
+	public void CustomWaitPumpsUntilTheResultOrTheFault()
+	{
+		Assert.Equal("done", Task.FromResult("done").CustomWait());
+		Run(() =>
+		{
+			var later = new TaskCompletionSource<string>();
+			var timer = new System.Windows.Forms.Timer { Interval = 20 };
+			timer.Tick += (sender, e) => later.TrySetResult("later");
+			timer.Start();
+			Assert.Equal("later", later.Task.CustomWait());
+			timer.Dispose();
+		});
+		var failed = new TaskCompletionSource<string>();
+		failed.SetException(new InvalidOperationException("broken"));
+		Assert.Contains("broken", failed.Task.CustomWait());
+	}
+}
