@@ -281,6 +281,7 @@ namespace claedge
             // sets this to true.
             bool accept = false;
             dScriptDialogOpening?.Invoke(claInst, uri, (int)kind, message, defaultText, ref resultText, ref accept);
+            e.ResultText = resultText;
             if(accept) e.Accept();
         }
 

@@ -147,6 +147,33 @@ public static class Host
 	public static void DocumentTitleChanged(int claInst) => Log.Add("title " + ClaEdgeExp.DocumentTitle(claInst));
 	public static void DOMContentLoaded(int claInst) => Log.Add("dom");
 
+	public static void ScriptResult(int claInst, string guid, string result) => Log.Add($"result {guid} {result}");
+	public static void WebMessageString(int claInst, string src, string msg) => Log.Add($"string {src} {msg}");
+	public static void WebMessageJson(int claInst, string src, string msg) => Log.Add($"json {src} {msg}");
+	public static void DevToolsResult(int claInst, string methodName, string parameters, string result) => Log.Add($"devtools {methodName} {parameters} {result}");
+	public static void WindowCloseRequested(int claInst) => Log.Add("close");
+	public static void FullScreenChanged(int claInst) => Log.Add("fullscreen " + ClaEdgeExp.ContainsFullScreenElement(claInst));
+	public static void ProcessFailed(int claInst, int kind, int reason, int exitCode, string processDescription, string frames) => Log.Add($"failed {kind} {reason} {exitCode} {frames}");
+
+	public static void ScriptDialogOpening(int claInst, string uri, int kind, string message, string defaultText, ref string resultText, ref bool doAccept)
+	{
+		Log.Add($"dialog {uri} {kind} {message} {defaultText}");
+		resultText = ResultText;
+		doAccept = Accept;
+	}
+
+	public static void NewWindowRequested(int claInst, string uri, ref bool handled, bool isUserInitiated)
+	{
+		Log.Add($"window {uri} {isUserInitiated}");
+		handled = Handled;
+	}
+
+	public static void PermissionRequested(int claInst, string uri, int kind, bool isUserInitiated, ref int state)
+	{
+		Log.Add($"permission {uri} {kind} {isUserInitiated}");
+		state = State;
+	}
+
 	public static void KeyDown(int claInst, bool ctrl, bool alt, bool shift, uint modifiers, uint keyCode, int keyValue, uint keyData, ref bool suppressKeyPress, ref bool handled)
 	{
 		Log.Add($"down {(Keys)keyData} {shift}");

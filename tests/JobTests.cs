@@ -199,11 +199,80 @@ public class JobTests
 			ClaEdgeExp.InitEdgeWithOptions(1, (int)Window.Handle, (int)RegionPanel.Handle, Fn(new ClaEdge.ClaCoreWebView2InitializationCompleted(Initialized)), null, null, null, null);
 			ClaEdgeExp.SetZoomFactor(1, 2.0);
 			Assert.Equal(1.0, ClaEdgeExp.GetZoomFactor(1));
+			Assert.Null(ClaEdgeExp.ExecuteScript(1, "1", false));
 			Until(() => Log.Contains("init 1"));
 			ClaEdgeExp.SetZoomFactor(1, 1.5);
 			Assert.Equal(1.5, ClaEdgeExp.GetZoomFactor(1));
 			ClaEdgeExp.KillEdge(1);
 			Window.Dispose();
+		});
+	}
+
+	[Fact]
+	public void J11_Scripts()
+	{
+		Browser(() =>
+		{
+			Assert.Equal("3", ClaEdgeExp.ExecuteScript(1, "1 + 2", false));
+			Assert.Equal("\"a\\\"b\"", ClaEdgeExp.ExecuteScript(1, "'a\"b'", false));
+			Assert.Equal("a\"b", ClaEdgeExp.ExecuteScript(1, "'a\"b'", true));
+			ClaEdgeExp.SetScriptResultCallback(1, Fn(new ClaEdge.ClaScriptResult(ScriptResult)));
+			ClaEdgeExp.ExecuteScriptAsyncWithResult(1, "count", "'abc'.length", false);
+			Assert.Equal("result count 3", Wait("result"));
+			ClaEdgeExp.ExecuteScriptAsync(1, "document.title = 'by script'");
+			Until(() => ClaEdgeExp.DocumentTitle(1) == "by script");
+			ClaEdgeExp.AddScriptToExecuteOnDocumentCreatedAsync(1, "var created = 42;");
+			ClaEdgeExp.SetNavigationStartingCallback(1, Fn(new ClaEdge.ClaNavigationStarting(NavigationStarting)));
+			Script = "document.title = 'by jscode'";
+			ClaEdgeExp.NavigateToString(1, "<title>next</title>");
+			Until(() => ClaEdgeExp.DocumentTitle(1) == "by jscode");
+			Assert.Equal("42", ClaEdgeExp.ExecuteScript(1, "created", false));
+		});
+	}
+
+	[Fact]
+	public void J12_WebMessages()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetWebMessageStringReceivedCallback(1, Fn(new ClaEdge.ClaWebMessageStringReceived(WebMessageString)));
+			ClaEdgeExp.SetWebMessageJsonReceivedCallback(1, Fn(new ClaEdge.ClaWebMessageJsonReceived(WebMessageJson)));
+			ClaEdgeExp.ExecuteScript(1, "chrome.webview.addEventListener('message', function (e) { chrome.webview.postMessage(e.data); })", false);
+			ClaEdgeExp.PostWebMessageAsString(1, "hello");
+			Assert.Equal("string about:blank hello", Wait("string"));
+			ClaEdgeExp.PostWebMessageAsJson(1, "{\"a\":[1,\"x\"]}");
+			Assert.Equal("json about:blank {\"a\":[1,\"x\"]}", Wait("json"));
+		});
+	}
+
+	[Fact]
+	public void J13_ScriptDialogs()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetAreDefaultScriptDialogsEnabled(1, false);
+			ClaEdgeExp.SetScriptDialogOpeningCallback(1, Fn(new ClaEdge.ClaScriptDialogOpening(ScriptDialogOpening)));
+			Accept = true;
+			ResultText = "typed";
+			Assert.Equal("\"typed\"", ClaEdgeExp.ExecuteScript(1, "prompt('Name?', 'nobody')", false));
+			Assert.Equal("dialog about:blank 2 Name? nobody", Log.Last());
+			Accept = false;
+			Assert.Equal("false", ClaEdgeExp.ExecuteScript(1, "confirm('Sure?')", false));
+			Assert.Equal("dialog about:blank 1 Sure? ", Log.Last());
+		});
+	}
+
+	[Fact]
+	public void J14_DevToolsProtocol()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetDevToolsProtocolMethodResultCallback(1, Fn(new ClaEdge.ClaDevToolsProtocolMethodResult(DevToolsResult)));
+			ClaEdgeExp.CallDevToolsProtocolMethodAsync(1, "Runtime.evaluate", "{\"expression\":\"6 * 7\"}");
+			Assert.Equal("devtools Runtime.evaluate {\"expression\":\"6 * 7\"} {\"result\":{\"type\":\"number\",\"value\":42}}", Wait("devtools"));
+			Log.Clear();
+			ClaEdgeExp.CallDevToolsProtocolMethodAsync(1, "Runtime.evaluate", "");
+			Assert.Equal("devtools Runtime.evaluate {} {\"result\":{\"type\":\"undefined\"}}", Wait("devtools"));
 		});
 	}
 
@@ -227,6 +296,21 @@ public class JobTests
 		});
 	}
 
+	public class Calculator
+	{
+		public int Add(int a, int b) => a + b;
+	}
+
+	[Fact]
+	public void J17_HostObjects()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.AddHostObjectToScript(1, "calculator", new Calculator());
+			Assert.Equal("5", ClaEdgeExp.ExecuteScript(1, "chrome.webview.hostObjects.sync.calculator.Add(2, 3)", false));
+		});
+	}
+
 	[Fact]
 	public void J19_Suspend()
 	{
@@ -240,6 +324,53 @@ public class JobTests
 			Until(() => ClaEdgeExp.IsSuspended(1));
 			ClaEdgeExp.Resume(1);
 			Assert.False(ClaEdgeExp.IsSuspended(1));
+		});
+	}
+
+	[Fact]
+	public void J20_WindowEvents()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetNewWindowRequestedCallback(1, Fn(new ClaEdge.ClaNewWindowRequested(NewWindowRequested)));
+			ClaEdgeExp.SetWindowCloseRequestedCallback(1, Fn(new ClaEdge.ClaWindowCloseRequested(WindowCloseRequested)));
+			ClaEdgeExp.SetContainsFullScreenElementChangedCallback(1, Fn(new ClaEdge.ClaContainsFullScreenElementChanged(FullScreenChanged)));
+			Handled = true;
+			Assert.Equal("true", ClaEdgeExp.ExecuteScript(1, "window.open('https://host/new') === null", false));
+			Assert.Equal("window https://host/new False", Log.Last());
+			Handled = false;
+			Assert.Equal("false", ClaEdgeExp.ExecuteScript(1, "window.open('https://host/new') === null", false));
+			ClaEdgeExp.ExecuteScript(1, "window.close()", false);
+			Wait("close");
+			ClaEdgeExp.ExecuteScript(1, "document.documentElement.requestFullscreen()", false);
+			Wait("fullscreen True");
+			ClaEdgeExp.ExecuteScript(1, "document.exitFullscreen()", false);
+			Wait("fullscreen False");
+		});
+	}
+
+	[Fact]
+	public void J21_Permissions()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetPermissionRequestedCallback(1, Fn(new ClaEdge.ClaPermissionRequested(PermissionRequested)));
+			State = 1;
+			Assert.Equal("\"granted\"", ClaEdgeExp.ExecuteScript(1, "var state; Notification.requestPermission(function (s) { state = s; }); state", false));
+			Assert.Equal("permission about:blank 4 False", Log.Last());
+		});
+	}
+
+	[Fact]
+	public void J22_ProcessFailed()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetProcessFailedCallback(1, Fn(new ClaEdge.ClaProcessFailed(ProcessFailed)));
+			ClaEdgeExp.NavigateToString(1, "<title>frames</title><iframe name='a' src='about:blank'></iframe><iframe src='about:blank' name='b'>");
+			Until(() => ClaEdgeExp.DocumentTitle(1) == "frames");
+			Assert.Equal("null", ClaEdgeExp.ExecuteScript(1, "while (true) {}", false));
+			Assert.Equal("failed 2 1 1 {\"a\"=\"about:blank\",\"b\"=\"about:blank\"}", Wait("failed"));
 		});
 	}
 

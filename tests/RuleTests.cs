@@ -1,6 +1,8 @@
 using System;
 using System.Threading.Tasks;
+using claedge;
 using claedge.AsyncHelpers;
+using claedge.Export;
 using claedge.Utilities;
 using Xunit;
 using static Host;
@@ -35,5 +37,16 @@ public class RuleTests
 		var failed = new TaskCompletionSource<string>();
 		failed.SetException(new InvalidOperationException("broken"));
 		Assert.Contains("broken", failed.Task.CustomWait());
+	}
+
+	[Fact]
+	public void ProcessFailedWithoutFramesGivesEmptyFrames()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetProcessFailedCallback(1, Fn(new ClaEdge.ClaProcessFailed(ProcessFailed)));
+			ClaEdgeExp.ExecuteScript(1, "for (;;) {}", false);
+			Assert.Equal("failed 2 1 1 {}", Wait("failed"));
+		});
 	}
 }

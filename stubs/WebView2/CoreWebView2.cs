@@ -48,6 +48,7 @@ namespace Microsoft.Web.WebView2.Core
 		{
 			this.control = control;
 			Environment = environment;
+			NewDocument(string.Empty);
 		}
 
 		public event EventHandler<CoreWebView2WebMessageReceivedEventArgs> WebMessageReceived;
@@ -172,6 +173,7 @@ namespace Microsoft.Web.WebView2.Core
 			ContentLoading?.Invoke(this, new CoreWebView2ContentLoadingEventArgs { IsErrorPage = response.Failed });
 			HistoryChanged?.Invoke(this, null);
 			string html = response.Text;
+			NewDocument(html);
 			Match title = Regex.Match(html, "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			SetTitle(title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value).Trim() : Source);
 			DOMContentLoaded?.Invoke(this, new CoreWebView2DOMContentLoadedEventArgs());

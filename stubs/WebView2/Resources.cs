@@ -100,6 +100,10 @@ namespace Microsoft.Web.WebView2.Core
 
 	public partial class CoreWebView2
 	{
+		public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext) => throw new NotImplementedException();
+		public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) => throw new NotImplementedException();
+		public void ClearVirtualHostNameToFolderMapping(string hostName) => throw new NotImplementedException();
+
 		// Answers a request: the HTML given for it, about:blank, a file, or the network.
 		private async Task<CoreWebView2WebResourceResponse> Fetch(CoreWebView2WebResourceRequest request, string html)
 		{
