@@ -30,8 +30,12 @@ public static class Host
 	public static Form Window;
 	public static Panel RegionPanel;
 	public static bool Cancel, Accept, Handled, Suppress;
-	public static string Script, UserAgent, ResultText;
+	public static string Script, UserAgent, ResultText, DownloadPath;
 	public static int State;
+	// WebResourceRequested: the uri, method, body and header block that replace the request's (null keeps
+	// them), and the answer when its status is not 0.
+	public static string[] Rewrite;
+	public static (int Status, string Body, string Headers) Answer;
 
 	static Host()
 	{
@@ -69,8 +73,10 @@ public static class Host
 		{
 			Log.Clear();
 			Cancel = Accept = Handled = Suppress = false;
-			Script = UserAgent = ResultText = null;
+			Script = UserAgent = ResultText = DownloadPath = null;
 			State = 0;
+			Rewrite = new string[4];
+			Answer = (0, null, null);
 			Open(1, additionalBrowserArguments, null);
 			Log.Clear();
 			try { test(); }
@@ -174,6 +180,41 @@ public static class Host
 		state = State;
 	}
 
+	public static void FrameNavigationStarting(int claInst, string uri, bool isUserInitiated, bool isRedirected, ref bool cancel, ref string jscode)
+	{
+		Log.Add("frame " + uri);
+		cancel = uri.EndsWith("#cancel");
+		jscode = Script;
+	}
+
+	public static void FrameNavigationCompleted(int claInst, bool isSuccess, int webErrorStatus) => Log.Add($"frame completed {isSuccess} {webErrorStatus}");
+
+	public static void WebResourceRequested(int claInst, ref string uri, ref string method, ref string requestBody, ref string requestHeaders, ref string responseBody, ref int statusCode, ref string reasonPhrase, ref string responseHeaders)
+	{
+		Log.Add($"requested {uri} {method}");
+		uri = Rewrite[0] ?? uri;
+		method = Rewrite[1] ?? method;
+		requestBody = Rewrite[2] ?? requestBody;
+		requestHeaders = Rewrite[3] ?? requestHeaders;
+		(statusCode, responseBody, responseHeaders) = Answer;
+	}
+
+	public static void WebResourceResponseReceived(int claInst, string uri, string method, string requestBody, string requestHeaders, string responseBody, int statusCode, string reasonPhrase, string responseHeaders)
+	{
+		Log.Add($"response {uri} {method} {statusCode} {responseHeaders.Contains("text/html")} {responseBody}");
+	}
+
+	public static void DownloadStarting(int claInst, int downloadID, ref bool cancel, ref string resultFilePath, ref bool handled)
+	{
+		Log.Add($"download {downloadID} {resultFilePath}");
+		cancel = Cancel;
+		resultFilePath = DownloadPath ?? resultFilePath;
+		handled = Handled;
+	}
+
+	public static void DownloadBytesReceived(int claInst, int downloadID, int bytesReceived, int totalBytesToReceive) => Log.Add($"bytes {downloadID} {bytesReceived} {totalBytesToReceive}");
+	public static void DownloadStateChanged(int claInst, int downloadID, int state, int interruptReason) => Log.Add($"state {downloadID} {state} {interruptReason}");
+
 	public static void KeyDown(int claInst, bool ctrl, bool alt, bool shift, uint modifiers, uint keyCode, int keyValue, uint keyData, ref bool suppressKeyPress, ref bool handled)
 	{
 		Log.Add($"down {(Keys)keyData} {shift}");
@@ -214,7 +255,14 @@ public sealed class Server : IDisposable
 		}) { IsBackground = true }.Start();
 	}
 
-	public static Server Html(string html) => new Server(context => Encoding.UTF8.GetBytes(html));
+	public static Server Html(string html)
+	{
+		return new Server(context =>
+		{
+			context.Response.ContentType = "text/html";
+			return Encoding.UTF8.GetBytes(html);
+		});
+	}
 
 	public void Dispose() => listener.Close();
 }

@@ -107,6 +107,13 @@ public class JobTests
 			ClaEdgeExp.NavigateToString(1, "<html><title>A string</title></html>");
 			Until(() => ClaEdgeExp.DocumentTitle(1) == "A string");
 			Assert.Equal("about:blank", ClaEdgeExp.GetSource(1));
+			using (Server server = Server.Html("<title>Posted</title>"))
+			{
+				ClaEdgeExp.NavigateWithWebResourceRequest(1, server.Url + "form", "POST", "a=1&b=2", "X-Test: sent\r\nContent-Type: application/x-www-form-urlencoded");
+				Until(() => ClaEdgeExp.DocumentTitle(1) == "Posted");
+				var (request, body) = server.Seen.Last();
+				Assert.Equal("POST /form a=1&b=2 sent", $"{request.HttpMethod} {request.RawUrl} {body} {request.Headers["X-Test"]}");
+			}
 		});
 	}
 
@@ -168,6 +175,20 @@ public class JobTests
 				Assert.Equal(server.Url, ClaEdgeExp.GetSource(1));
 			});
 		}
+	}
+
+	[Fact]
+	public void J08_FrameNavigationEvents()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetFrameNavigationStartingCallback(1, Fn(new ClaEdge.ClaFrameNavigationStarting(FrameNavigationStarting)));
+			ClaEdgeExp.SeFrameNavigationCompletedCallback(1, Fn(new ClaEdge.ClaFrameNavigationCompleted(FrameNavigationCompleted)));
+			Script = "document.title = 'by frame jscode'";
+			ClaEdgeExp.NavigateToString(1, "<iframe src='about:blank'></iframe><iframe src='about:blank#cancel'></iframe>");
+			Until(() => ClaEdgeExp.DocumentTitle(1) == "by frame jscode");
+			Assert.Equal(new[] { "frame about:blank", "frame completed True 0", "frame about:blank#cancel", "frame completed False 14" }, Log);
+		});
 	}
 
 	[Fact]
@@ -302,12 +323,59 @@ public class JobTests
 	}
 
 	[Fact]
+	public void J16_WebResources()
+	{
+		using (Server server = Server.Html("<title>Served</title>"))
+		{
+			Browser(() =>
+			{
+				ClaEdgeExp.SetWebResourceRequestedCallback(1, Fn(new ClaEdge.ClaWebResourceRequested(WebResourceRequested)));
+				ClaEdgeExp.SetWebResourceResponseReceivedCallback(1, Fn(new ClaEdge.ClaWebResourceResponseReceived(WebResourceResponseReceived)));
+				ClaEdgeExp.AddWebResourceRequestedFilter(1, server.Url + "*", 1);
+				ClaEdgeExp.SetIsWebResponseContentEnabled(1, true);
+				Rewrite = new[] { server.Url + "rewritten", "PUT", "the body", "X-Test: rewritten" };
+				ClaEdgeExp.Navigate(1, server.Url + "asked");
+				Assert.Equal($"response {server.Url}rewritten PUT 200 True <title>Served</title>", Wait("response"));
+				Assert.Equal($"requested {server.Url}asked GET", Log[0]);
+				var (request, body) = server.Seen.Last();
+				Assert.Equal("PUT /rewritten the body rewritten", $"{request.HttpMethod} {request.RawUrl} {body} {request.Headers["X-Test"]}");
+				Log.Clear();
+				Rewrite = new string[4];
+				Answer = (200, "<title>Answered</title>", null);
+				ClaEdgeExp.SetIsWebResponseContentEnabled(1, false);
+				ClaEdgeExp.Navigate(1, server.Url + "answered");
+				Assert.Equal($"response {server.Url}answered GET 200 True ", Wait("response"));
+				Assert.Equal("Answered", ClaEdgeExp.DocumentTitle(1));
+				Assert.Single(server.Seen);
+			});
+		}
+	}
+
+	[Fact]
 	public void J17_HostObjects()
 	{
 		Browser(() =>
 		{
 			ClaEdgeExp.AddHostObjectToScript(1, "calculator", new Calculator());
 			Assert.Equal("5", ClaEdgeExp.ExecuteScript(1, "chrome.webview.hostObjects.sync.calculator.Add(2, 3)", false));
+		});
+	}
+
+	[Fact]
+	public void J18_VirtualHostMapping()
+	{
+		Browser(() =>
+		{
+			ClaEdgeExp.SetNavigationCompletedCallback(1, Fn(new ClaEdge.ClaNavigationCompleted(NavigationCompleted)));
+			string folder = Path.GetDirectoryName(new Uri(Page("<title>Mapped</title>")).LocalPath);
+			ClaEdgeExp.SetVirtualHostNameToFolderMapping(1, "app.invalid", folder, 1);
+			ClaEdgeExp.Navigate(1, "https://app.invalid/page.html");
+			Assert.Equal("completed True 0", Wait("completed"));
+			Assert.Equal("Mapped", ClaEdgeExp.DocumentTitle(1));
+			ClaEdgeExp.ClearVirtualHostNameToFolderMapping(1, "app.invalid");
+			Log.Clear();
+			ClaEdgeExp.Navigate(1, "https://app.invalid/page.html");
+			Assert.StartsWith("completed False", Wait("completed"));
 		});
 	}
 
@@ -372,6 +440,40 @@ public class JobTests
 			Assert.Equal("null", ClaEdgeExp.ExecuteScript(1, "while (true) {}", false));
 			Assert.Equal("failed 2 1 1 {\"a\"=\"about:blank\",\"b\"=\"about:blank\"}", Wait("failed"));
 		});
+	}
+
+	[Fact]
+	public void J23_Downloads()
+	{
+		using (var server = new Server(context =>
+		{
+			context.Response.AddHeader("Content-Disposition", "attachment; filename=\"data.bin\"");
+			return new byte[2500];
+		}))
+		{
+			Browser(() =>
+			{
+				ClaEdgeExp.SetDownloadStartingCallback(1, Fn(new ClaEdge.ClaDownloadStarting(DownloadStarting)));
+				ClaEdgeExp.SetDownloadBytesReceivedChangedCallback(1, Fn(new ClaEdge.ClaDownloadBytesReceivedChanged(DownloadBytesReceived)));
+				ClaEdgeExp.SetDownloadStateChangedCallback(1, Fn(new ClaEdge.ClaDownloadStateChanged(DownloadStateChanged)));
+				DownloadPath = Path.Combine(TempFolder(), "moved.bin");
+				Handled = true;
+				ClaEdgeExp.Navigate(1, server.Url);
+				Wait("state");
+				string id = Log[0].Split(' ')[1];
+				string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+				Assert.Equal(new[] { $"download {id} {Path.Combine(downloads, "data.bin")}", $"bytes {id} 1024 2500", $"bytes {id} 2048 2500", $"bytes {id} 2500 2500", $"bytes {id} 2 0".Replace("bytes", "state") }, Log);
+				Assert.Equal(2500, new FileInfo(DownloadPath).Length);
+				Log.Clear();
+				Cancel = true;
+				DownloadPath = Path.Combine(TempFolder(), "cancelled.bin");
+				ClaEdgeExp.Navigate(1, server.Url);
+				Wait("download");
+				Pump(100);
+				Assert.Single(Log);
+				Assert.False(File.Exists(DownloadPath));
+			});
+		}
 	}
 
 	[Fact]

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Threading.Tasks;
 using claedge;
 using claedge.AsyncHelpers;
@@ -48,5 +49,23 @@ public class RuleTests
 			ClaEdgeExp.ExecuteScript(1, "for (;;) {}", false);
 			Assert.Equal("failed 2 1 1 {}", Wait("failed"));
 		});
+	}
+
+	[Fact]
+	public void HeaderBlockReplacesTheRequestHeaders()
+	{
+		using (Server server = Server.Html(string.Empty))
+		{
+			Browser(() =>
+			{
+				ClaEdgeExp.SetWebResourceRequestedCallback(1, Fn(new ClaEdge.ClaWebResourceRequested(WebResourceRequested)));
+				ClaEdgeExp.AddWebResourceRequestedFilter(1, "*", 0);
+				Rewrite[3] = "X-A: 1\nX-B:  two\r\n: nameless\r\nno colon\nX-A: 3";
+				ClaEdgeExp.NavigateWithWebResourceRequest(1, server.Url, "GET", null, "X-Old: 1");
+				Until(() => server.Seen.Count == 1);
+				var headers = server.Seen.Last().Request.Headers;
+				Assert.Equal("3 two  ", $"{headers["X-A"]} {headers["X-B"]} {headers["X-Old"]} {headers["no colon"]}");
+			});
+		}
 	}
 }

@@ -148,14 +148,19 @@ namespace Microsoft.Web.WebView2.Core
 				IsSuspended = false;
 				control.OnNavigationStarting(starting);
 			}
-			if (starting.Cancel)
-			{
-				control.OnNavigationCompleted(new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled });
-				return;
-			}
-			CoreWebView2WebResourceResponse response = await Fetch(navigation.Request, navigation.Html);
+			CoreWebView2WebResourceResponse response = starting.Cancel ? null : await Fetch(navigation.Request, navigation.Html);
 			if (Closed)
 			{
+				return;
+			}
+			if (response != null && IsDownload(response))
+			{
+				Download(response, navigation.Request.Uri);
+				response = null;
+			}
+			if (response == null)
+			{
+				control.OnNavigationCompleted(Completed(null));
 				return;
 			}
 			Source = navigation.Request.Uri;
@@ -177,7 +182,26 @@ namespace Microsoft.Web.WebView2.Core
 			Match title = Regex.Match(html, "<title[^>]*>(.*?)</title>", RegexOptions.IgnoreCase | RegexOptions.Singleline);
 			SetTitle(title.Success ? WebUtility.HtmlDecode(title.Groups[1].Value).Trim() : Source);
 			DOMContentLoaded?.Invoke(this, new CoreWebView2DOMContentLoadedEventArgs());
-			control.OnNavigationCompleted(new CoreWebView2NavigationCompletedEventArgs { IsSuccess = !response.Failed, WebErrorStatus = response.Error });
+			foreach (CoreWebView2FrameInfo frame in Frames())
+			{
+				var frameRequest = new CoreWebView2WebResourceRequest(frame.Source, "GET");
+				var frameStarting = new CoreWebView2NavigationStartingEventArgs { Uri = frame.Source, RequestHeaders = frameRequest.Headers };
+				FrameNavigationStarting?.Invoke(this, frameStarting);
+				CoreWebView2WebResourceResponse frameResponse = frameStarting.Cancel ? null : await Fetch(frameRequest, null);
+				if (Closed)
+				{
+					return;
+				}
+				FrameNavigationCompleted?.Invoke(this, Completed(frameResponse));
+			}
+			control.OnNavigationCompleted(Completed(response));
+		}
+
+		// The completion of a navigation: canceled without a response.
+		private static CoreWebView2NavigationCompletedEventArgs Completed(CoreWebView2WebResourceResponse response)
+		{
+			return response == null ? new CoreWebView2NavigationCompletedEventArgs { WebErrorStatus = CoreWebView2WebErrorStatus.OperationCanceled }
+				: new CoreWebView2NavigationCompletedEventArgs { IsSuccess = !response.Failed, WebErrorStatus = response.Error };
 		}
 
 		private void SetTitle(string title)

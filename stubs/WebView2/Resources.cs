@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 
 namespace Microsoft.Web.WebView2.Core
@@ -100,12 +101,46 @@ namespace Microsoft.Web.WebView2.Core
 
 	public partial class CoreWebView2
 	{
-		public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext) => throw new NotImplementedException();
-		public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind) => throw new NotImplementedException();
-		public void ClearVirtualHostNameToFolderMapping(string hostName) => throw new NotImplementedException();
+		private const int DownloadPiece = 1024;
+		private readonly List<Regex> filters = new List<Regex>();
+		private readonly Dictionary<string, string> virtualHosts = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
 
-		// Answers a request: the HTML given for it, about:blank, a file, or the network.
+		public void AddWebResourceRequestedFilter(string uri, CoreWebView2WebResourceContext ResourceContext)
+		{
+			if (ResourceContext == CoreWebView2WebResourceContext.All || ResourceContext == CoreWebView2WebResourceContext.Document)
+			{
+				filters.Add(new Regex("^" + Regex.Escape(uri).Replace(@"\*", ".*") + "$"));
+			}
+		}
+
+		public void SetVirtualHostNameToFolderMapping(string hostName, string folderPath, CoreWebView2HostResourceAccessKind accessKind)
+		{
+			virtualHosts[hostName] = folderPath;
+		}
+
+		public void ClearVirtualHostNameToFolderMapping(string hostName)
+		{
+			virtualHosts.Remove(hostName);
+		}
+
+		// A document or iframe request: the host's answer when a filter matches and it gives one, else
+		// the answer to the request as the host left it; then reported.
 		private async Task<CoreWebView2WebResourceResponse> Fetch(CoreWebView2WebResourceRequest request, string html)
+		{
+			CoreWebView2WebResourceResponse response = null;
+			if (filters.Any(filter => filter.IsMatch(request.Uri)))
+			{
+				var e = new CoreWebView2WebResourceRequestedEventArgs { Request = request };
+				WebResourceRequested?.Invoke(this, e);
+				response = e.Response;
+			}
+			response = response ?? await Answer(request, html);
+			WebResourceResponseReceived?.Invoke(this, new CoreWebView2WebResourceResponseReceivedEventArgs { Request = request, Response = new CoreWebView2WebResourceResponseView { Answer = response } });
+			return response;
+		}
+
+		// Answers a request: the HTML given for it, about:blank, a mapped folder, a file, or the network.
+		private async Task<CoreWebView2WebResourceResponse> Answer(CoreWebView2WebResourceRequest request, string html)
 		{
 			var response = new CoreWebView2WebResourceResponse { StatusCode = 200, ReasonPhrase = "OK" };
 			try
@@ -115,6 +150,10 @@ namespace Microsoft.Web.WebView2.Core
 				{
 					response.Content = System.Text.Encoding.UTF8.GetBytes(html ?? string.Empty);
 					response.Headers.List.Add(new KeyValuePair<string, string>("Content-Type", "text/html"));
+				}
+				else if (virtualHosts.TryGetValue(uri.Host, out string folder))
+				{
+					response.Content = File.ReadAllBytes(Path.Combine(folder, System.Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/')));
 				}
 				else if (uri.IsFile)
 				{
@@ -141,6 +180,54 @@ namespace Microsoft.Web.WebView2.Core
 				response.ReasonPhrase = e.Message;
 			}
 			return response;
+		}
+
+		private static bool IsDownload(CoreWebView2WebResourceResponse response)
+		{
+			return (ResourceStreams.Header(response.Headers, "Content-Disposition") ?? string.Empty).StartsWith("attachment", StringComparison.OrdinalIgnoreCase);
+		}
+
+		// Writes a response to the file that the host chose, in pieces, unless it cancels.
+		private async void Download(CoreWebView2WebResourceResponse response, string uri)
+		{
+			Match name = Regex.Match(ResourceStreams.Header(response.Headers, "Content-Disposition"), @"filename=""?([^"";]+)");
+			byte[] content = response.Content ?? new byte[0];
+			var operation = new CoreWebView2DownloadOperation { TotalBytesToReceive = (ulong)content.Length };
+			var e = new CoreWebView2DownloadStartingEventArgs
+			{
+				DownloadOperation = operation,
+				ResultFilePath = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.UserProfile), "Downloads", name.Success ? name.Groups[1].Value : Path.GetFileName(new Uri(uri).LocalPath))
+			};
+			DownloadStarting?.Invoke(this, e);
+			if (e.Deferral != null)
+			{
+				await e.Deferral.Done.Task;
+			}
+			if (e.Cancel)
+			{
+				return;
+			}
+			try
+			{
+				using (FileStream file = File.Create(e.ResultFilePath))
+				{
+					for (int offset = 0; offset < content.Length; offset += DownloadPiece)
+					{
+						await Task.Yield();
+						int count = Math.Min(DownloadPiece, content.Length - offset);
+						file.Write(content, offset, count);
+						operation.BytesReceived += count;
+						operation.OnBytesReceivedChanged();
+					}
+				}
+				operation.State = CoreWebView2DownloadState.Completed;
+			}
+			catch (Exception failure) when (failure is IOException || failure is UnauthorizedAccessException)
+			{
+				operation.State = CoreWebView2DownloadState.Interrupted;
+				operation.InterruptReason = CoreWebView2DownloadInterruptReason.FileFailed;
+			}
+			operation.OnStateChanged();
 		}
 
 		private async Task FetchFromNetwork(CoreWebView2WebResourceRequest request, Uri uri, CoreWebView2WebResourceResponse response)
