@@ -80,7 +80,7 @@ namespace Microsoft.Web.WebView2.Core
 
 		public void Navigate(string uri)
 		{
-			Queue(new Navigation { Request = new CoreWebView2WebResourceRequest(uri, "GET") });
+			Queue(new Navigation { Request = new CoreWebView2WebResourceRequest(new Uri(uri).AbsoluteUri, "GET") });
 		}
 
 		public void NavigateWithWebResourceRequest(CoreWebView2WebResourceRequest Request)

@@ -14,7 +14,7 @@ namespace Microsoft.Web.WebView2.Core
 	public enum CoreWebView2PermissionKind { Notifications = 4 }
 	public enum CoreWebView2PermissionState { Default = 0, Allow = 1, Deny = 2 }
 	public enum CoreWebView2WebResourceContext { All = 0, Document = 1 }
-	public enum CoreWebView2HostResourceAccessKind { Deny = 0, Allow = 1, DenyCors = 2 }
+	public enum CoreWebView2HostResourceAccessKind { }
 	public enum CoreWebView2DownloadState { InProgress = 0, Interrupted = 1, Completed = 2 }
 	public enum CoreWebView2DownloadInterruptReason { None = 0, FileFailed = 1 }
 
