@@ -462,7 +462,7 @@ public class JobTests
 				Wait("state");
 				string id = Log[0].Split(' ')[1];
 				string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
-				Assert.Equal(new[] { $"download {id} {Path.Combine(downloads, "data.bin")}", $"bytes {id} 1024 2500", $"bytes {id} 2048 2500", $"bytes {id} 2500 2500", $"bytes {id} 2 0".Replace("bytes", "state") }, Log);
+				Assert.Equal(new[] { $"download {id} {Path.Combine(downloads, "data.bin")}", $"bytes {id} 1024 2500", $"bytes {id} 2048 2500", $"bytes {id} 2500 2500", $"state {id} 2 0" }, Log);
 				Assert.Equal(2500, new FileInfo(DownloadPath).Length);
 				Log.Clear();
 				Cancel = true;

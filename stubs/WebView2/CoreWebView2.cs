@@ -93,7 +93,7 @@ namespace Microsoft.Web.WebView2.Core
 			Queue(new Navigation { Request = new CoreWebView2WebResourceRequest("about:blank", "GET"), Html = htmlContent });
 		}
 
-		internal void GoToEntry(int entry)
+		private void GoToEntry(int entry)
 		{
 			if (entry >= 0 && entry < history.Count)
 			{

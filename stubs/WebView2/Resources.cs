@@ -153,7 +153,7 @@ namespace Microsoft.Web.WebView2.Core
 				}
 				else if (virtualHosts.TryGetValue(uri.Host, out string folder))
 				{
-					response.Content = File.ReadAllBytes(Path.Combine(folder, System.Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/')));
+					response.Content = File.ReadAllBytes(Path.Combine(folder, Uri.UnescapeDataString(uri.AbsolutePath).TrimStart('/')));
 				}
 				else if (uri.IsFile)
 				{

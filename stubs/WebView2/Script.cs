@@ -126,7 +126,7 @@ namespace Microsoft.Web.WebView2.Core
 
 		private string Absolute(string uri)
 		{
-			return System.Uri.TryCreate(new Uri(Source), uri, out Uri absolute) ? absolute.AbsoluteUri : uri;
+			return Uri.TryCreate(new Uri(Source), uri, out Uri absolute) ? absolute.AbsoluteUri : uri;
 		}
 
 		// The document's iframes, with their name attributes and absolute sources.
