@@ -23,9 +23,12 @@ public class RuleTests
 	}
 
 	[Fact]
-	public void CustomWaitPumpsUntilTheResultOrTheFault()
+	public void CustomWaitPumpsUntilTheResultTheFaultOrTheCancel()
 	{
 		Assert.Equal("done", Task.FromResult("done").CustomWait());
+		var cancelled = new TaskCompletionSource<string>();
+		cancelled.SetCanceled();
+		Assert.Equal(string.Empty, cancelled.Task.CustomWait());
 		Run(() =>
 		{
 			var later = new TaskCompletionSource<string>();
@@ -33,6 +36,9 @@ public class RuleTests
 			timer.Tick += (sender, e) => later.TrySetResult("later");
 			timer.Start();
 			Assert.Equal("later", later.Task.CustomWait());
+			var cancelledLater = new TaskCompletionSource<string>();
+			timer.Tick += (sender, e) => cancelledLater.TrySetCanceled();
+			Assert.Equal(string.Empty, cancelledLater.Task.CustomWait());
 			timer.Dispose();
 		});
 		var failed = new TaskCompletionSource<string>();

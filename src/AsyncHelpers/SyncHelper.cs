@@ -12,7 +12,7 @@ namespace claedge.AsyncHelpers
 		{
 			PInvoker.DebugInfo(string.Format("CustomWait Start"));
 			string result = string.Empty;
-			if (task.IsCompleted && !task.IsFaulted)
+			if (task.Status == TaskStatus.RanToCompletion)
 			{
 				result = task.Result;
 				PInvoker.DebugInfo(string.Format("CustomWait(IsCompleted 1) result = {0}", result));
@@ -31,7 +31,7 @@ namespace claedge.AsyncHelpers
 				{
 					result = task.Exception.Message;
 				}
-				else
+				else if (!task.IsCanceled)
 				{
 					result = task.Result;
 				}
