@@ -125,6 +125,7 @@ namespace claedge
         private ClaDownloadStarting dDownloadStarting;
         private ClaDownloadBytesReceivedChanged dDownloadBytesReceivedChanged;
         private ClaDownloadStateChanged dDownloadStateChanged;
+        private static readonly Random random = new Random();
         /// <summary>
         /// Subscriptions are made only after initialization succeeds, because CoreWebView2 does not
         /// exist before then. On failure nothing is subscribed and no browser event reaches the
@@ -412,16 +413,15 @@ namespace claedge
                 // host's body the response.
                 if (statusCode != 0)
                 {
-                    using (Stream stream = Utilities.Utils.StreamFromString(responceBody))
+                    // The stream stays open: the browser reads it after this handler returns.
+                    Stream stream = Utilities.Utils.StreamFromString(responceBody);
+                    // Without headers from the host, the response is labelled as HTML.
+                    if (string.IsNullOrEmpty(responseHeaders))
                     {
-                        // Without headers from the host, the response is labelled as HTML.
-                        if (string.IsNullOrEmpty(responseHeaders))
-                        {
-                            responseHeaders = "Content-type: text/html";
-                        }
-                        CoreWebView2WebResourceResponse response = webView.CoreWebView2.Environment.CreateWebResourceResponse(stream, statusCode, reasonPhrase, responseHeaders);
-                        e.Response = response;
+                        responseHeaders = "Content-type: text/html";
                     }
+                    CoreWebView2WebResourceResponse response = webView.CoreWebView2.Environment.CreateWebResourceResponse(stream, statusCode, reasonPhrase, responseHeaders);
+                    e.Response = response;
                 }
             }
             catch (Exception ex)
@@ -543,9 +543,9 @@ namespace claedge
             bool cancel = e.Cancel;
             string resultFilePath = e.ResultFilePath;
             bool handled = e.Handled;
-            // The ID comes from a new Random, and it is the only link between this start callback
-            // and the later progress and state callbacks for the same download.
-            var random = new Random();
+            // The ID comes from one shared Random, so downloads started together get different IDs,
+            // and it is the only link between this start callback and the later progress and state
+            // callbacks for the same download.
             int downloadID = random.Next();
             dDownloadStarting?.Invoke(claInst, downloadID, ref cancel, ref resultFilePath, ref handled);
             e.Cancel = cancel;
@@ -624,8 +624,8 @@ namespace claedge
             webView.CoreWebView2.WebMessageReceived -= WebMessageReceived;
             webView.CoreWebView2.DocumentTitleChanged -= DocumentTitleChanged;
             webView.CoreWebView2.HistoryChanged -= HistoryChanged;
-            KeyDown -= WebViewKeyDown;
-            KeyUp -= WebViewKeyUp;
+            webView.KeyDown -= WebViewKeyDown;
+            webView.KeyUp -= WebViewKeyUp;
             webView.CoreWebView2InitializationCompleted -= CoreWebView2InitializationCompleted;
             Dispose(true);
         }

@@ -38,8 +38,15 @@ namespace claedge
         }
         private async void InitializeAsync()
         {
-            await webView.EnsureCoreWebView2Async();
-            OnCoreWebView2InitializationCompleted();
+            try
+            {
+                await webView.EnsureCoreWebView2Async();
+                OnCoreWebView2InitializationCompleted();
+            }
+            catch (Exception err)
+            {
+                PInvoke.PInvoker.DebugInfo(string.Format("InitializeAsync() exception {0}", err));
+            }
         }
 
         private async void InitializeAsync(Microsoft.Web.WebView2.WinForms.CoreWebView2CreationProperties creationProperties, string additionalBrowserArguments)

@@ -29,8 +29,10 @@ namespace claedge.RunTimeInstaller
 		{
 			try
 			{
-				Process process = Process.Start(file);
-				process.WaitForExit();
+				using (Process process = Process.Start(file))
+				{
+					process.WaitForExit();
+				}
 				return true;
 			}
 			catch (Exception err)
