@@ -70,7 +70,7 @@ namespace claedge
         /// supply a complete response by setting statusCode to a nonzero value.
         /// </summary>
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
-        public delegate void ClaWebResourceRequested(int claInst, [MarshalAs(UnmanagedType.BStr)] ref string uri, [MarshalAs(UnmanagedType.BStr)] ref string method, [MarshalAs(UnmanagedType.BStr)] ref string requestBody, [MarshalAs(UnmanagedType.BStr)] ref string requestHeaders, [MarshalAs(UnmanagedType.BStr)] ref string responceBody, ref int statusCode, [MarshalAs(UnmanagedType.BStr)] ref string reasonPhrase, [MarshalAs(UnmanagedType.BStr)] ref string responseHeaders);
+        public delegate void ClaWebResourceRequested(int claInst, [MarshalAs(UnmanagedType.BStr)] ref string uri, [MarshalAs(UnmanagedType.BStr)] ref string method, [MarshalAs(UnmanagedType.BStr)] ref string requestBody, [MarshalAs(UnmanagedType.BStr)] ref string requestHeaders, [MarshalAs(UnmanagedType.BStr)] ref string responseBody, ref int statusCode, [MarshalAs(UnmanagedType.BStr)] ref string reasonPhrase, [MarshalAs(UnmanagedType.BStr)] ref string responseHeaders);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
         public delegate void ClaWindowCloseRequested(int claInst);
         [UnmanagedFunctionPointer(CallingConvention.StdCall)]
@@ -388,11 +388,11 @@ namespace claedge
                     sb.AppendFormat("{0}: {1}{2}", requestHeader.Key, requestHeader.Value, Environment.NewLine);
                 }
                 string requestHeaders = sb.ToString();
-                string responceBody = null;
+                string responseBody = null;
                 string reasonPhrase = null;
                 string responseHeaders = null;
                 int statusCode = 0;
-                dWebResourceRequested?.Invoke(claInst, ref uri, ref method, ref requestBody, ref requestHeaders, ref responceBody, ref statusCode, ref reasonPhrase, ref responseHeaders);
+                dWebResourceRequested?.Invoke(claInst, ref uri, ref method, ref requestBody, ref requestHeaders, ref responseBody, ref statusCode, ref reasonPhrase, ref responseHeaders);
                 // Uri and method are always written back, so the host must return them even when
                 // it changes nothing else.
                 e.Request.Uri = uri;
@@ -414,7 +414,7 @@ namespace claedge
                 if (statusCode != 0)
                 {
                     // The stream stays open: the browser reads it after this handler returns.
-                    Stream stream = Utilities.Utils.StreamFromString(responceBody);
+                    Stream stream = Utilities.Utils.StreamFromString(responseBody);
                     // Without headers from the host, the response is labelled as HTML.
                     if (string.IsNullOrEmpty(responseHeaders))
                     {

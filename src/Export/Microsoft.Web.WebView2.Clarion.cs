@@ -25,9 +25,9 @@ namespace claedge.Export
 	public class ClaEdgeExp
 	{
 		// This info is derived from WebView2Loader.dll and must be updated when
-		// that binary is updated. The minimum version is the WebView2 RUntime version
+		// that binary is updated. The minimum version is the WebView2 Runtime version
 		// no matter whether we are planning to initialized WebView2 based on Evergreen
-		// or fixed version RUntime.
+		// or fixed version Runtime.
 		// https://docs.microsoft.com/en-us/microsoft-edge/webview2/reference/cpp/webview2-idl#createcorewebview2controller
 
 		private static Dictionary<int, ClaEdge> activeEdges = new Dictionary<int, ClaEdge>();
@@ -219,11 +219,11 @@ namespace claedge.Export
 		}
 
 		/// <summary>
-		/// Verify whether a WebView 2 RUntime of at least the minimal supported version is available
+		/// Verify whether a WebView 2 Runtime of at least the minimal supported version is available
 		/// </summary>
 		/// <param name="browserExecutableFolder"></param>
-		/// <param name="errReason">0 for no error, 1 for installed RUntime version older than the minimal supported version, 2 for RUntime not found, 3 for WebView DLL not found, 4 for any other error.</param>
-		/// <returns>true if a supported RUntime is available, otherwise false.</returns>
+		/// <param name="errReason">0 for no error, 1 for installed Runtime version older than the minimal supported version, 2 for Runtime not found, 3 for WebView DLL not found, 4 for any other error.</param>
+		/// <returns>true if a supported Runtime is available, otherwise false.</returns>
 		[return: MarshalAs(System.Runtime.InteropServices.UnmanagedType.I1)]
 		public static bool IsWebView2RuntimeInstalled([MarshalAs(System.Runtime.InteropServices.UnmanagedType.BStr)] string browserExecutableFolder, out int errReason)
 		{
@@ -808,7 +808,7 @@ namespace claedge.Export
 				}
 			}
 
-			if(RuntimeInstaller.DownloadRUntime(uri, installerPath))
+			if(RuntimeInstaller.DownloadRuntime(uri, installerPath))
 			{
 				return RuntimeInstaller.InstallRuntime(installerPath);
 			}

@@ -7,7 +7,7 @@ namespace claedge.RunTimeInstaller
 {
 	public class RuntimeInstaller
 	{
-		public static bool DownloadRUntime(string uri, string file)
+		public static bool DownloadRuntime(string uri, string file)
 		{
 			try
 			{
