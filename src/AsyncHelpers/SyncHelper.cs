@@ -10,7 +10,7 @@ namespace claedge.AsyncHelpers
 	{
 		public static string CustomWait(this Task<string> task)
 		{
-			PInvoker.DebugInfo(string.Format("CustomWait Start"));
+			PInvoker.DebugInfo("CustomWait Start");
 			string result = string.Empty;
 			if (task.Status == TaskStatus.RanToCompletion)
 			{

@@ -1,7 +1,6 @@
 #pragma warning disable CA1401 // P/Invokes should not be visible
 #pragma warning disable CA1707 // Identifiers should not contain underscores
 #pragma warning disable CA1060 // Move WebView2.Creator's P/Invokes to NativeMethods.cs
-#pragma warning disable CA1401 // P/Invokes should not be visible
 namespace claedge.Export
 {
 	using System;

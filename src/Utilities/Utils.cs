@@ -31,12 +31,11 @@ namespace claedge.Utilities
 			if (string.IsNullOrEmpty(uri))
 				return string.Empty;
 
-			var normalizedUri = uri;
-			if (!string.IsNullOrEmpty(normalizedUri) &&
+			if (!string.IsNullOrEmpty(uri) &&
 				(!uri.ToLower().StartsWith("about:")) && //Special case
-				(!normalizedUri.Contains("://")))
-				return (normalizedUri.Length > 1 && normalizedUri[1] == ':') ? "file://" + normalizedUri : "https://" + normalizedUri;
-			return normalizedUri;
+				(!uri.Contains("://")))
+				return (uri.Length > 1 && uri[1] == ':') ? "file://" + uri : "https://" + uri;
+			return uri;
 		}
 
 		public static string UnescapeJson(string result)
