@@ -28,7 +28,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J01_RuntimeCheck()
+	public void RuntimeCheck()
 	{
 		Assert.True(ClaEdgeExp.IsWebView2RuntimeInstalled(null, out int errReason));
 		Assert.Equal(0, errReason);
@@ -41,7 +41,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J02_DownloadAndInstallRuntime()
+	public void DownloadAndInstallRuntime()
 	{
 		string installer = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "webview2runtime.exe");
 		string downloaded = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads", "webview2runtime.exe");
@@ -56,7 +56,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J03_CreateInRegion()
+	public void CreateInRegion()
 	{
 		Browser(() =>
 		{
@@ -75,7 +75,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J04_KillEdge()
+	public void KillEdge()
 	{
 		Browser(() =>
 		{
@@ -89,7 +89,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J05_Navigate()
+	public void Navigate()
 	{
 		Browser(() =>
 		{
@@ -118,7 +118,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J06_History()
+	public void History()
 	{
 		Browser(() =>
 		{
@@ -149,7 +149,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J07_NavigationEvents()
+	public void NavigationEvents()
 	{
 		using (Server server = Server.Html("<html><head><title>Served</title></head></html>"))
 		{
@@ -178,7 +178,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J08_FrameNavigationEvents()
+	public void FrameNavigationEvents()
 	{
 		Browser(() =>
 		{
@@ -192,7 +192,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J09_VisibilityFocusBackground()
+	public void VisibilityFocusBackground()
 	{
 		Browser(() =>
 		{
@@ -209,7 +209,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J10_Zoom()
+	public void Zoom()
 	{
 		Run(() =>
 		{
@@ -230,7 +230,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J11_Scripts()
+	public void Scripts()
 	{
 		Browser(() =>
 		{
@@ -252,7 +252,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J12_WebMessages()
+	public void WebMessages()
 	{
 		Browser(() =>
 		{
@@ -267,7 +267,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J13_ScriptDialogs()
+	public void ScriptDialogs()
 	{
 		Browser(() =>
 		{
@@ -284,7 +284,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J14_DevToolsProtocol()
+	public void DevToolsProtocol()
 	{
 		Browser(() =>
 		{
@@ -298,7 +298,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J15_Settings()
+	public void Settings()
 	{
 		string[] settings = { "IsScriptEnabled", "IsWebMessageEnabled", "AreDefaultScriptDialogsEnabled", "IsStatusBarEnabled", "AreDevToolsEnabled", "AreDefaultContextMenusEnabled", "AreHostObjectsAllowed", "IsZoomControlEnabled", "IsBuiltInErrorPageEnabled", "IsPinchZoomEnabled", "IsPasswordAutosaveEnabled", "IsGeneralAutofillEnabled", "AreBrowserAcceleratorKeysEnabled" };
 		Browser(() =>
@@ -323,7 +323,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J16_WebResources()
+	public void WebResources()
 	{
 		using (Server server = Server.Html("<title>Served</title>"))
 		{
@@ -352,7 +352,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J17_HostObjects()
+	public void HostObjects()
 	{
 		Browser(() =>
 		{
@@ -362,7 +362,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J18_VirtualHostMapping()
+	public void VirtualHostMapping()
 	{
 		Browser(() =>
 		{
@@ -380,7 +380,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J19_Suspend()
+	public void Suspend()
 	{
 		Browser(() =>
 		{
@@ -396,7 +396,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J20_WindowEvents()
+	public void WindowEvents()
 	{
 		Browser(() =>
 		{
@@ -418,7 +418,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J21_Permissions()
+	public void Permissions()
 	{
 		Browser(() =>
 		{
@@ -430,7 +430,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J22_ProcessFailed()
+	public void ProcessFailure()
 	{
 		Browser(() =>
 		{
@@ -443,7 +443,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J23_Downloads()
+	public void Downloads()
 	{
 		using (var server = new Server(context =>
 		{
@@ -477,7 +477,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J24_Keys()
+	public void KeyEvents()
 	{
 		Browser(() =>
 		{
@@ -504,7 +504,7 @@ public class JobTests
 	}
 
 	[Fact]
-	public void J25_ColourHelpers()
+	public void ColourHelpers()
 	{
 		Assert.Equal(0x0080FF, Utils.ToBGR("#FF8000"));
 		Assert.Equal(-1, Utils.ToBGR(Color.Empty));
